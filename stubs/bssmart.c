@@ -181,6 +181,15 @@ static int burn(context *c)
 	return 1;
 }
 
+/* The index of state in steps, or -1. */
+static int step_index(int state)
+{
+	for (int i = 0; i <= STEP_COUNT; i++)
+		if (steps[i] == state)
+			return i;
+	return -1;
+}
+
 /* Records the step's result and moves on to next when it is OK. */
 static int step(context *c, int result, int next)
 {
@@ -282,14 +291,12 @@ int bssmart_GetStateInfo(context *c, state_info *info)
 {
 	drive *d = chosen_drive(c);
 	struct stat st;
-	int place = 0;
-	while (place <= STEP_COUNT && steps[place] != c->state)
-		place++;
+	int i = step_index(c->state);
 	memset(info, 0, sizeof *info);
 	info->nState = c->state;
 	info->nPercent = c->file_count ? 100 * c->written / c->file_count : c->state == DONE ? 100 : 0;
 	info->nStepCount = STEP_COUNT;
-	info->nCurrentStep = place < STEP_COUNT ? place + 1 : place == STEP_COUNT ? STEP_COUNT : 0;
+	info->nCurrentStep = i < 0 ? 0 : i < STEP_COUNT ? i + 1 : STEP_COUNT;
 	info->nDiscInDrive = d && !stat(d->path, &st) ? DISC_DVD : DISC_NONE;
 	if (d)
 		disc_space(d, &info->nDiscCapacity, &info->nDiscFree);
@@ -357,12 +364,9 @@ int bssmart_WorkNextStep(context *c)
 
 int bssmart_WorkPrevStep(context *c)
 {
-	for (int i = 1; i <= STEP_COUNT; i++) {
-		if (steps[i] == c->state) {
-			c->state = steps[i - 1];
-			break;
-		}
-	}
+	int i = step_index(c->state);
+	if (i > 0)
+		c->state = steps[i - 1];
 	return OK;
 }
 

@@ -174,9 +174,11 @@ char *DORBELIX_getCurrentLanguage(void)
 
 int DORBELIX_getLanguageCount(const uint16_t *sAppID)
 {
+	char *app = utf8_from_utf16(sAppID);
 	int n = 0;
-	while (app_file(sAppID, n))
-		n++;
+	for (int i = 0; i < file_count; i++)
+		n += !strcmp(files[i].info.appID, app);
+	free(app);
 	return n;
 }
 
