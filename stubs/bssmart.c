@@ -292,7 +292,10 @@ int bssmart_GetStateInfo(context *c, state_info *info)
 	drive *d = chosen_drive(c);
 	struct stat st;
 	int i = step_index(c->state);
+	if (info->nSize != sizeof *info)
+		return 0;
 	memset(info, 0, sizeof *info);
+	info->nSize = sizeof *info;
 	info->nState = c->state;
 	info->nPercent = c->file_count ? 100 * c->written / c->file_count : c->state == DONE ? 100 : 0;
 	info->nStepCount = STEP_COUNT;

@@ -302,8 +302,9 @@ namespace BurningStudioSmart
         /// <returns></returns>
         public BurningStudioSmart.StateInfo GetStateInfo()
         {
-            // nSize is left at zero when passed to the native side.
+            // nSize tells the native side the size of the structure it fills.
             BurningStudioSmart.StateInfo info = new BurningStudioSmart.StateInfo();
+            info.nSize = Marshal.SizeOf(typeof(BurningStudioSmart.StateInfo));
             // Only a native return of exactly 1 counts as success; any other value yields an
             // all-zero StateInfo, so nState 0 then reads as WaitFilesFolders rather than as an
             // error.
