@@ -1,4 +1,4 @@
-/* A plain stand-in for bssmart.dll, the native disc-burning library that 002_BurningStudioSmart
+/* A plain stand-in for bssmart.dll, the native disc-burning library that BurningStudioSmart
  * wraps. A burner is a device and is not rebuilt: here a drive is a folder named in the setting
  * BSSMART_DRIVES (a ':'-separated list of folders), its disc is what the folder holds, and
  * burning copies the added files into it. Each context has its own state. Every string it returns

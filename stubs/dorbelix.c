@@ -1,4 +1,4 @@
-/* Replaces dorbelix.dll, the native localisation library that 001_DorbeLix wraps. It loads the
+/* Replaces dorbelix.dll, the native localisation library that DorbeLix wraps. It loads the
  * language files of the folders registered per app ID: UTF-8 text, one key=value a line, where
  * LanguageID, Author and Comment make the header and every other key is a string ID with its
  * text. It keeps the current language and looks up its strings. Every string it returns is a

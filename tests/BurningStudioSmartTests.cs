@@ -10,7 +10,7 @@ using Burner = BurningStudioSmart.BurningStudioSmart;
 namespace Tests
 {
     /// <summary>
-    /// The jobs of 002_BurningStudioSmart on stubs/bssmart.c, where a drive is a folder named in
+    /// The jobs of BurningStudioSmart on stubs/bssmart.c, where a drive is a folder named in
     /// BSSMART_DRIVES.
     /// </summary>
     public class BurningStudioSmartTests : IDisposable

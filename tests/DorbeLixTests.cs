@@ -8,7 +8,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// The jobs of 001_DorbeLix on stubs/dorbelix.c. Its state is one per process: each test registers
+	/// The jobs of DorbeLix on stubs/dorbelix.c. Its state is one per process: each test registers
 	/// its own app ID, and the tests of this class run one after another.
 	/// </summary>
 	public class DorbeLixTests : IDisposable {
