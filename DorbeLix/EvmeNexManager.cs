@@ -60,19 +60,14 @@ namespace DorbeLix
 		/// The native call receives the full ID form, not a short one.
 		/// </summary>
 		public static int SetCurrentLanguage(LanguageID languageID) {
-			var sLanguageID = languageID.FullID;
-			return DORBELIX_setCurrentLanguage(sLanguageID);
+			return DORBELIX_setCurrentLanguage(languageID.FullID);
 		}
 
 		public static LanguageID CurrentLanguage {
 			get {
 				// Every returned string pointer goes through Utils.getStringFromIntPtr, which
 				// frees it, so none is kept or reused.
-				var himsstrptr = DORBELIX_getCurrentLanguage();
-				var s = Utils.getStringFromIntPtr(himsstrptr);
-
-				var languageID = new LanguageID(s);
-				return languageID;
+				return new LanguageID(Utils.getStringFromIntPtr(DORBELIX_getCurrentLanguage()));
 			}
 		}
 
@@ -85,28 +80,21 @@ namespace DorbeLix
 		/// exclusive.
 		/// </summary>
 		public static LanguageID GetLanguage(string sAppID, int nIndex) {
-			var himsstrptr = DORBELIX_getLanguage(sAppID, nIndex);
-			var s = Utils.getStringFromIntPtr(himsstrptr);
-
-			var languageID = new LanguageID(s);
-			return languageID;
+			return new LanguageID(Utils.getStringFromIntPtr(DORBELIX_getLanguage(sAppID, nIndex)));
 		}
 
 		/// <summary>
 		/// The returned LanguageFile owns the native handle and should be disposed by the caller.
 		/// </summary>
 		public static LanguageFile GetLanguageFile(string sAppID, int nIndex) {
-			var himsstrptr = DORBELIX_getLanguageFile(sAppID, nIndex);
-
-			return new LanguageFile(himsstrptr);
+			return new LanguageFile(DORBELIX_getLanguageFile(sAppID, nIndex));
 		}
 
 		public static string GetLocalString(string sID, string sDefault)
 		{
 			// sDefault is passed to native code, so the fallback text is chosen there when sID has
 			// no translation.
-			var himsstrptr = DORBELIX_getLocalString(sID, sDefault);
-			return Utils.getStringFromIntPtr(himsstrptr);
+			return Utils.getStringFromIntPtr(DORBELIX_getLocalString(sID, sDefault));
 		}
 
 		/// <summary>

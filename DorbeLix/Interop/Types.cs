@@ -1,5 +1,3 @@
-using LangID2.Interop;
-
 namespace DorbeLix.Interop
 {
 	/// <summary>
