@@ -181,7 +181,6 @@ namespace BurningStudioSmart
         /// Initializes a new instance of the <see cref="BurningStudioSmart"/> class.
         /// </summary>
         public BurningStudioSmart()
-            : base()
         {
             // The native context is created here and held for the wrapper's lifetime; every other
             // call passes it through.
@@ -289,28 +288,28 @@ namespace BurningStudioSmart
         /// Gets the state.
         /// </summary>
         /// <returns></returns>
-        public BurningStudioSmart.State GetState()
+        public State GetState()
         {
-            // The native int is truncated to short before the enum cast, so values outside the
-            // defined members come through as undefined State values rather than throwing.
-            return (BurningStudioSmart.State)(short)bssmart_GetState(this.instance);
+            // The enum cast truncates the native int to short, so values outside the defined
+            // members come through as undefined State values rather than throwing.
+            return (State)bssmart_GetState(this.instance);
         }
 
         /// <summary>
         /// Gets the state info.
         /// </summary>
         /// <returns></returns>
-        public BurningStudioSmart.StateInfo GetStateInfo()
+        public StateInfo GetStateInfo()
         {
             // nSize tells the native side the size of the structure it fills.
-            BurningStudioSmart.StateInfo info = new BurningStudioSmart.StateInfo();
-            info.nSize = Marshal.SizeOf(typeof(BurningStudioSmart.StateInfo));
+            StateInfo info = new StateInfo();
+            info.nSize = Marshal.SizeOf<StateInfo>();
             // Only a native return of exactly 1 counts as success; any other value yields an
             // all-zero StateInfo, so nState 0 then reads as WaitFilesFolders rather than as an
             // error.
             if (1 == bssmart_GetStateInfo(this.instance, ref info))
                 return info;
-            return new BurningStudioSmart.StateInfo();
+            return new StateInfo();
         }
 
         /// <summary>
@@ -326,38 +325,38 @@ namespace BurningStudioSmart
         /// Works the next step.
         /// </summary>
         /// <returns></returns>
-        public BurningStudioSmart.Result WorkNextStep()
+        public Result WorkNextStep()
         {
             // Results are cast without validation; a native code with no matching Result member is
             // returned as a raw numeric value.
-            return (Result)(short)bssmart_WorkNextStep(this.instance);
+            return (Result)bssmart_WorkNextStep(this.instance);
         }
 
         /// <summary>
         /// Works the prev step.
         /// </summary>
         /// <returns></returns>
-        public BurningStudioSmart.Result WorkPrevStep()
+        public Result WorkPrevStep()
         {
-            return (Result)(short)bssmart_WorkPrevStep(this.instance);
+            return (Result)bssmart_WorkPrevStep(this.instance);
         }
 
         /// <summary>
         /// Works the abort step.
         /// </summary>
         /// <returns></returns>
-        public BurningStudioSmart.Result WorkAbortStep()
+        public Result WorkAbortStep()
         {
-            return (Result)(short)bssmart_WorkAbortStep(this.instance);
+            return (Result)bssmart_WorkAbortStep(this.instance);
         }
 
         /// <summary>
         /// Works this instance.
         /// </summary>
         /// <returns></returns>
-        public BurningStudioSmart.Result Work()
+        public Result Work()
         {
-            return (Result)(short)bssmart_Work(this.instance);
+            return (Result)bssmart_Work(this.instance);
         }
 
         /// <summary>
