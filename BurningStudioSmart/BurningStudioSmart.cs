@@ -113,7 +113,7 @@ namespace BurningStudioSmart
             [MarshalAs(UnmanagedType.LPWStr)] string sSourceFile);
 
         [DllImport(DllName)]
-        private static extern int bssmart_AddFolder(IntPtr pContext, [MarshalAs(UnmanagedType.LPWStr)] string sID);
+        private static extern int bssmart_AddFolder(IntPtr pContext, [MarshalAs(UnmanagedType.LPWStr)] string sFolder);
 
         [DllImport(DllName)]
         private static extern void bssmart_RemoveFilesAndFolders(IntPtr pContext);
@@ -214,12 +214,11 @@ namespace BurningStudioSmart
         /// <summary>
         /// Adds the folder.
         /// </summary>
-        /// <param name="filename">The filename.</param>
+        /// <param name="folder">The folder.</param>
         /// <returns></returns>
-        public bool AddFolder(string filename)
+        public bool AddFolder(string folder)
         {
-            // The native side names this argument sID; it is passed through unchanged.
-            return 0 != bssmart_AddFolder(this.instance, filename);
+            return 0 != bssmart_AddFolder(this.instance, folder);
         }
 
         /// <summary>

@@ -245,9 +245,9 @@ int bssmart_AddFile(context *c, const uint16_t *sFile, int64_t nSize, const uint
 	return 1;
 }
 
-int bssmart_AddFolder(context *c, const uint16_t *sID)
+int bssmart_AddFolder(context *c, const uint16_t *sFolder)
 {
-	char *disc_path = utf8_from_utf16(sID);
+	char *disc_path = utf8_from_utf16(sFolder);
 	if (!disc_path || !*disc_path) {
 		free(disc_path);
 		return 0;
